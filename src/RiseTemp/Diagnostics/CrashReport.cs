@@ -19,7 +19,7 @@ public sealed class CrashReport
 
     /// <summary>Builds the report: version/date/OS/runtime header, exception, the tail of app.log and of every *.log in the data
     /// directory, sanitized by AppLog.Sanitize.</summary>
-    public static CrashReport Build(Exception ex)
+    public static CrashReport Build(Exception? ex = null)
     {
         StringBuilder b = new();
         b.AppendLine($"RiseTemp {AppInfo.Version}");
