@@ -15,6 +15,7 @@ internal static class DriverService
 {
     private const string LogFile = "driver.log";
     private static readonly TimeSpan RetryOpen = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan WriteTimeout = TimeSpan.FromSeconds(1);
     private static readonly List<NamedPipeServerStream> Clients = new();
     private static volatile bool _paused;
 
@@ -111,7 +112,8 @@ internal static class DriverService
         }
     }
 
-    // Uma linha JSON por cliente; o cliente que não aceita mais a escrita sai da lista.
+    // Uma linha JSON por cliente; o cliente que não aceita mais a escrita (ou parou de ler e não a
+    // aceita em WriteTimeout) sai da lista, para não travar o laço do driver.
     private static void Publish(Telemetry t)
     {
         var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(t) + "\n");
@@ -121,8 +123,8 @@ internal static class DriverService
         {
             try
             {
-                c.Write(data);
-                c.Flush();
+                if (c.WriteAsync(data).AsTask().Wait(WriteTimeout)) c.Flush();
+                else Drop(c);
             }
             catch { Drop(c); }
         }

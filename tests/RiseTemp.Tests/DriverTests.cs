@@ -13,8 +13,11 @@ public class DriverTests
     [Fact]
     public async Task DriverPublicaTelemetriaPeloPipeEAtendePausaERetomada()
     {
-        new Thread(() => DriverService.Run(200, dryRun: true)) { IsBackground = true }.Start();
+        new Thread(() => DriverService.Run(20, dryRun: true)) { IsBackground = true }.Start();
 
+        // Um cliente que conecta e nunca lê não pode parar a telemetria dos outros.
+        using var frozen = new NamedPipeClientStream(".", PipeProtocol.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await frozen.ConnectAsync(10000);
         using var pipe = new NamedPipeClientStream(".", PipeProtocol.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(10000);
         using var reader = new StreamReader(pipe);
@@ -35,6 +38,9 @@ public class DriverTests
         await writer.WriteLineAsync(PipeProtocol.Resume);
         var resumed = await Next(reader, x => !x.Paused);
         Assert.NotNull(resumed.MemLoad);
+
+        // O buffer do cliente parado enche em menos de 200 linhas; a telemetria tem de continuar.
+        for (var i = 0; i < 400; i++) await Next(reader, _ => true);
     }
 
     // A próxima linha de telemetria que satisfaz `match`, em no máximo 50 linhas.
