@@ -16,11 +16,11 @@ internal static class Program
         switch (mode)
         {
             case "--service":
-                return RiseTemp.Driver.DriverService.Run(Interval(a), dryRun: a.Contains("--dry-run"));
+                return DriverService.Run(Interval(a), dryRun: a.Contains("--dry-run"));
             case "--install":
-                return RiseTemp.Driver.Installer.Install();
+                return Installer.Install();
             case "--uninstall":
-                return RiseTemp.Driver.Installer.Uninstall(restoreOriginal: a.Contains("--restore-original"));
+                return Installer.Uninstall(restoreOriginal: a.Contains("--restore-original"));
         }
 
         switch (mode)
@@ -107,7 +107,7 @@ internal static class Program
                 return ok ? 0 : 1;
             }
             default:   // --run: o motor em primeiro plano
-                return RiseTemp.Driver.DriverService.Run(Interval(a), dryRun: a.Contains("--dry-run"), write: Console.WriteLine);
+                return DriverService.Run(Interval(a), dryRun: a.Contains("--dry-run"), write: Console.WriteLine);
         }
     }
 }

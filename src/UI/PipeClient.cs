@@ -25,7 +25,7 @@ public sealed class PipeClient : IDisposable {
         var ct = _cts.Token;
         while (!ct.IsCancellationRequested) {
             try {
-                using var pipe = new NamedPipeClientStream(".", "RiseTempDriver", PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeClientStream(".", PipeProtocol.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
                 await pipe.ConnectAsync(2000, ct);
                 _pipe = pipe;
                 using var reader = new StreamReader(pipe, Encoding.UTF8);

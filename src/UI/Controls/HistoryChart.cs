@@ -21,7 +21,7 @@ public sealed class HistoryChart : FrameworkElement
         double w = ActualWidth, h = ActualHeight;
         if (w < 40 || h < 30) return;
         double plotH = h - 6 - 4;
-        var xg = Palette.Hex("#1A2230");
+        var gridColor = Palette.Hex("#1A2230");
 
         double lo = 100, hi = 0;
         bool any = false;
@@ -34,10 +34,10 @@ public sealed class HistoryChart : FrameworkElement
 
         double Y(double v) => 6 + plotH * (1 - (v - lo) / (hi - lo));
         double plotW = w - 30;
-        double PlotX(int i) => 30 + plotW * i / 179.0;
+        double PlotX(int i) => 30 + plotW * i / (TelemetryHistory.Capacity - 1.0);
 
         // eixo Y + gridlines
-        var grid = Draw.Pen(xg, 1);
+        var grid = Draw.Pen(gridColor, 1);
         for (double tv = lo; tv <= hi + 0.1; tv += 10)
         {
             double gy = Math.Round(Y(tv)) + 0.5;
@@ -46,7 +46,7 @@ public sealed class HistoryChart : FrameworkElement
         }
 
         if (_data.Count < 2) return;
-        int offset = 180 - _data.Count;
+        int offset = TelemetryHistory.Capacity - _data.Count;
         Series(t => t.GpuTemp, Palette.Gpu);
         Series(t => t.CpuTemp, Palette.Cpu);
 
