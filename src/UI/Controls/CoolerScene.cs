@@ -131,18 +131,18 @@ public sealed class CoolerScene : FrameworkElement
         }
 
         double heat = HasCpuT ? Math.Clamp((_cpuT - 30) / 50, 0, 1) : 0.3;
-        var fanWanted = Palette.BoardFanRpm(t);
-        double fanFrom = _live
-            ? (fanWanted is { } f ? f / 60.0 * 0.09 : 0.9 + heat * 2.2)
+        var boardRpm = Palette.BoardFanRpm(t);
+        double fanWanted = _live
+            ? (boardRpm is { } f ? f / 60.0 * 0.09 : 0.9 + heat * 2.2)
             : 0;
-        var gfanWanted = Palette.GpuFanRpm(t);
-        double gfanFrom = _live
-            ? (gfanWanted is { } g ? g / 60.0 * 0.09 : 0.6 + (Has(_t?.GpuTemp) ? Math.Clamp((_gpuT - 35) / 45, 0, 1) * 2.0 : 0.6))
+        var gpuRpm = Palette.GpuFanRpm(t);
+        double gpuFanWanted = _live
+            ? (gpuRpm is { } g ? g / 60.0 * 0.09 : 0.6 + (Has(_t?.GpuTemp) ? Math.Clamp((_gpuT - 35) / 45, 0, 1) * 2.0 : 0.6))
             : 0;
         double flowWanted = _live ? 70 + heat * 170 + _cpuL * 0.6 : 0; // px/s
         double smooth = 1 - Math.Exp(-dt * 1.6);
-        _fanRps += (fanFrom - _fanRps) * smooth;
-        _gpuFanRps += (gfanFrom - _gpuFanRps) * smooth;
+        _fanRps += (fanWanted - _fanRps) * smooth;
+        _gpuFanRps += (gpuFanWanted - _gpuFanRps) * smooth;
         _flowSpeed += (flowWanted - _flowSpeed) * smooth;
         _fanAngle = (_fanAngle + _fanRps * 360.0 * dt) % 360;
         _gpuFanAngle = (_gpuFanAngle + _gpuFanRps * 360.0 * dt) % 360;
@@ -356,8 +356,8 @@ public sealed class CoolerScene : FrameworkElement
         dc.PushClip(new RectangleGeometry(Core));
         for (int i = 0; i < 90; i++)
         {
-            double laneY = (i / 90.0 * Core.Width + _flow * 0.9 + Hash(i, 3) * 40) % Core.Width;
-            double x = Core.Left + laneY;
+            double laneX = (i / 90.0 * Core.Width + _flow * 0.9 + Hash(i, 3) * 40) % Core.Width;
+            double x = Core.Left + laneX;
             double y = Core.Top + 6 + Hash(i, 1) * (Core.Height - 12);
             var col = Palette.Lerp(hot, cool, (x - Core.Left) / Core.Width);
             double sz = 1.1 + Hash(i, 2) * 1.4;
@@ -487,7 +487,7 @@ public sealed class CoolerScene : FrameworkElement
         var dim = Draw.Text(dc, this, has ? V(_gpuT, "°C") : "--", 22, Palette.Brush(col), new Point(254, 535), Draw.Bold);
         var gfan = Palette.GpuFanRpm(_t);
         var sub = _live
-            ? (Has(_t?.GpuLoad) ? "Uso " + V(_gpuL, "%") : "Uso —") + (gfan is { } _f2 ? $"  ·  fans {_f2} rpm" : "")
+            ? (Has(_t?.GpuLoad) ? "Uso " + V(_gpuL, "%") : "Uso —") + (gfan is { } rpm ? $"  ·  fans {rpm} rpm" : "")
             : "";
         Draw.Text(dc, this, sub, 11, Palette.Brush(Palette.Hex("#7C8BA1")), new Point(254 + dim.Width + 12, 545));
 
